@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 
 namespace HardwareMonitor
 {
-    public class HardwareMonitorService : IHostedService, IDisposable
+    public class HardwareMonitorService : IHostedService, IHardwareMonitorService, IDisposable
     {
         private Timer _timer;
         private readonly ILogger<HardwareMonitorService> _logger;
@@ -67,9 +67,6 @@ namespace HardwareMonitor
                 if (!IsDataSame(sensorData, _lastSensorData))
                 {
                     SaveSensorData(sensorData);
-                    // SaveSensorData catches its own errors, so this line also runs when the write
-                    // failed. The same readings are then not written again until they change.
-                    _lastSensorData = sensorData;
                 }
             }
             catch (Exception ex)
@@ -111,6 +108,7 @@ namespace HardwareMonitor
             {
                 string json = JsonConvert.SerializeObject(sensorData, Formatting.Indented);
                 File.WriteAllText(_filePath, json);
+                _lastSensorData = sensorData;
                 _logger.LogInformation("Dữ liệu cảm biến đã được lưu vào " + _filePath);
             }
             catch (Exception ex)
