@@ -118,15 +118,12 @@ namespace LibreHardwareMonitor.Hardware
             return () =>
             {
                 long[] now = File.ReadLines("/proc/stat").First().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Take(8).Select(long.Parse).ToArray();
+                // The first eight columns add up to all time (guest time is inside user time); the
+                // fourth and fifth are idle and iowait.
+                long total = last == null ? 0 : now.Sum() - last.Sum();
                 float? load = null;
-                if (last != null && now.Sum() > last.Sum())
-                {
-                    long total = now.Sum() - last.Sum();
-                    // The first eight columns add up to all time (guest time is inside user time); the
-                    // fourth and fifth are idle and iowait.
-                    long idle = now[3] + now[4] - last[3] - last[4];
-                    load = 100f * (total - idle) / total;
-                }
+                if (total > 0)
+                    load = 100f * (total - (now[3] + now[4] - last[3] - last[4])) / total;
                 last = now;
                 return new float?[] { load };
             };
