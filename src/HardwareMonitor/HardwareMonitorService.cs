@@ -19,6 +19,7 @@ namespace HardwareMonitor
         private string _filePath;
         private Computer _computer;
         private List<SensorData> _lastSensorData;
+        private readonly object _workLock = new object();
 
         public HardwareMonitorService(ILogger<HardwareMonitorService> logger, IConfiguration configuration)
         {
@@ -57,10 +58,12 @@ namespace HardwareMonitor
 
         /// <summary>
         /// Runs on a thread-pool thread. Every exception is caught here because an unhandled one on
-        /// a timer thread would end the process.
+        /// a timer thread would end the process. A tick that comes while the previous one still
+        /// runs is skipped, so updates and writes never overlap.
         /// </summary>
         private void DoWork(object state)
         {
+            if (!Monitor.TryEnter(_workLock)) return;
             try
             {
                 var sensorData = GetSensorData();
@@ -72,6 +75,10 @@ namespace HardwareMonitor
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Đã xảy ra lỗi khi thu thập dữ liệu cảm biến.");
+            }
+            finally
+            {
+                Monitor.Exit(_workLock);
             }
         }
 
